@@ -13,7 +13,7 @@ namespace CardReader
     public class CardReader : UserControl, IMainUserFunction, IObjectSafety
     {
         private const string _IID_IDispatch = "{00020400-0000-0000-C000-000000000046}";
-        private const string _IID_IDispatchEx = "{a6ef9860-c720-11d0-9337-00a0c90dcaa9}";
+        private const string _IID_IDispatchEx = "{A6EF9860-C720-11D0-9337-00A0C90DCAA9}";
         private const string _IID_IPersistPropertyBag = "{37D84F60-42CB-11CE-8135-00AA004BB851}";
         private const string _IID_IPersistStorage = "{0000010A-0000-0000-C000-000000000046}";
         private const string _IID_IPersistStream = "{00000109-0000-0000-C000-000000000046}";
@@ -389,7 +389,7 @@ namespace CardReader
 
         public int GetInterfaceSafetyOptions(ref Guid riid, ref int pdwSupportedOptions, ref int pdwEnabledOptions)
         {
-            string str = riid.ToString("B");
+            string str = riid.ToString("B").ToUpper();
             int num = E_FAIL;
             pdwSupportedOptions = INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA;
             switch (str)
@@ -424,7 +424,7 @@ namespace CardReader
 
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask, int dwEnabledOptions)
         {
-            string str = riid.ToString("B");
+            string str = riid.ToString("B").ToUpper();
             int num = E_FAIL;
             switch (str)
             {

@@ -40,7 +40,7 @@ namespace CardReader
             return "";
         }
 
-        private bool JudgeRegCode(string str_key, string str_regcode)
+        internal bool JudgeRegCode(string str_key, string str_regcode)
         {
             EncodeUnEncode tdes = new EncodeUnEncode();
 
