@@ -47,6 +47,19 @@ namespace CardReader.Tests
             return CardReaderTests.NewReader(Params(str_MasterKey));
         }
 
+        /// <summary>
+        /// 等待替身日志中出现该文字（日志异步到达）
+        /// </summary>
+        public bool Logged(string text)
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                lock (Log) if (Log.Exists(line => line.Contains(text))) return true;
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
         public void Dispose()
         {
             process.Kill();
