@@ -7,13 +7,15 @@ slave open itself, prints one line when ready, and answers the frames RWCardBase
     answered: 20 TOTAL XOR CMD STATUS DATA.. 0D TOTAL = bytes of the whole frame, STATUS 00 = done
 The card is an M1 card of 16 sectors x 4 blocks x 16 bytes, with CPU card files 1-3 (43, 17, 17
 bytes), kept in memory while it runs; 9B shows an amount on the display; the ATM cash box
-holds the records given with --atm.
+holds the records given with --atm. With --unplug-after N it goes dead after N frames, as if
+its cable were pulled: it reads and answers nothing more, and a write to the port times out.
 Each command it answers is logged on standard output.
 """
 import argparse
 import os
 import signal
 import sys
+import termios
 import tty
 
 OK, FAIL = 0x00, 0x01
@@ -108,8 +110,20 @@ class Reader:
         return NO_RECORD, "cash box: no more records"
 
 
-def serve(master, reader):
+def unplug(master, slave, reply):
+    """Gives the last reply, then goes dead: the port's output is stopped first, so that any
+    later write to the port times out, and nothing more is read."""
+    termios.tcflow(slave, termios.TCOOFF)
+    if reply is not None:
+        os.write(master, reply)
+    print("unplugged", flush=True)
+    while True:
+        signal.pause()
+
+
+def serve(master, slave, reader, unplug_after):
     buffer = bytearray()
+    frames = 0
     while True:
         chunk = os.read(master, 4096)
         buffer += chunk
@@ -126,6 +140,9 @@ def serve(master, reader):
             else:
                 reply, note = reader.handle(frame[3], frame[4:-1])
             print("%02X %s" % (frame[3], note), flush=True)
+            frames += 1
+            if frames == unplug_after:
+                unplug(master, slave, reply)
             if reply is not None:
                 os.write(master, reply)
 
@@ -136,6 +153,7 @@ def main():
     parser.add_argument("--no-card", action="store_true", help="start with no card on the reader")
     parser.add_argument("--atm", nargs=4, action="append", default=[], metavar=("UID", "VALUE1", "VALUE2", "YYMMDDHHMMSS"),
                         help="a record in the ATM cash box: UID 8 hex, VALUE1 and VALUE2 in hundredths (repeatable)")
+    parser.add_argument("--unplug-after", type=int, default=0, metavar="N", help="go dead after N frames")
     args = parser.parse_args()
     master, slave = os.openpty()
     tty.setraw(slave)
@@ -145,7 +163,7 @@ def main():
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     try:
         print("ready on %s (%s)" % (args.link, os.ttyname(slave)), flush=True)
-        serve(master, Reader(not args.no_card, args.atm))
+        serve(master, slave, Reader(not args.no_card, args.atm), args.unplug_after)
     finally:
         os.remove(args.link)
 
