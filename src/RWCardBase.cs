@@ -240,8 +240,9 @@ namespace CardReader
             if (res.Substring(0, 1) == "1")
             {
                 Thread.Sleep(200);
-                WriteCard(1, 1, str_WriteData.Substring(32, 32), true);
-                return "1";
+                res = WriteCard(1, 1, str_WriteData.Substring(32, 32), true);
+                if (res.Substring(0, 1) == "1")
+                    return "1";
             }
             return "0";
         }
@@ -252,7 +253,10 @@ namespace CardReader
             string ret = ReadCard(1, 0, false);
             if (ret.StartsWith("1|") && ret.Substring(2, 2) == "A3")
             {
-                ret = ret.Substring(2) + ReadCard(1, 1, true).Substring(2);
+                string ret2 = ReadCard(1, 1, true);
+                if (!ret2.StartsWith("1|"))
+                    return info1;
+                ret = ret.Substring(2) + ret2.Substring(2);
                 info1 = ret.Substring(2, 4) + "|";
                 info1 += ret.Substring(6, 6) + "|";
                 info1 += DesOperation(ret.Substring(12, 16), GetActRunKey("0000000000000000"), i_Con_Decrypt).Substring(0, 12) + "|";

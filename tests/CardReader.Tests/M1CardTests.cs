@@ -104,6 +104,18 @@ namespace CardReader.Tests
                 Assert.Equal("1", reader.SetDownloadCard("0102|030405|260101120000|25"));
                 Assert.Equal("0102|030405|260101120000|25", reader.GetDownloadCard());
             }
+            //读卡器在第一块写完（7帧）后断开
+            using (StandIn stand = new StandIn("--unplug-after 7"))
+            {
+                Assert.Equal("0", stand.NewReader().SetDownloadCard("0102|030405|260101120000|25"));
+            }
+            //写入（15帧）并读完第一块（7帧）后断开
+            using (StandIn stand = new StandIn("--unplug-after 22"))
+            {
+                CardReader reader = stand.NewReader();
+                Assert.Equal("1", reader.SetDownloadCard("0102|030405|260101120000|25"));
+                Assert.Equal("", reader.GetDownloadCard());
+            }
         }
     }
 }
