@@ -2017,9 +2017,13 @@ namespace CardReader
                         }
                         else
                         {
-                            str_ATMDATA += rec.Substring(4, 8) + "|" + (Convert.ToInt32(rec.Substring(14, 4), 16) / 100).ToString() + "|" + (Convert.ToInt32(rec.Substring(18, 8), 16) / 100).ToString() +
+                            str_ATMDATA += rec.Substring(4, 8) + "|" + (Convert.ToInt32(rec.Substring(14, 4), 16) / 100.00).ToString() + "|" + (Convert.ToInt32(rec.Substring(18, 8), 16) / 100.00).ToString() +
                                  "|20" + rec.Substring(0x1A, 2) + "-" + rec.Substring(0x1C, 2) + "-" + rec.Substring(0x1E, 2) + " " + rec.Substring(0x20, 2) + ":" + rec.Substring(0x22, 2) + ":" + rec.Substring(0x24, 2) + "&";
                         }
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
                 if (str_ATMDATA.EndsWith("&"))

@@ -1,3 +1,7 @@
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CardReader.Tests
@@ -45,6 +49,14 @@ namespace CardReader.Tests
             using (StandIn stand = new StandIn())
             {
                 Assert.Equal("", stand.NewReader().ReadATMData());
+            }
+            //金额带角分；读完第一条后读卡器断开，串口写失败
+            using (StandIn stand = new StandIn("--atm A1B2C3D4 12345 250050 261214093000 --atm 0A0B0C0D 5000 100 260102030405 --unplug-after 2"))
+            {
+                CardReader reader = stand.NewReader();
+                Task<string> read = Task.Run(() => reader.ReadATMData());
+                Assert.True(read.Wait(10000));
+                Assert.Equal("A1B2C3D4|123.45|2500.5|2026-12-14 09:30:00", read.Result);
             }
         }
     }
