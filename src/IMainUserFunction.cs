@@ -86,7 +86,7 @@ namespace CardReader
         /// 格式化CPU卡
         /// </summary>
 
-        [DispId(302)]
+        [DispId(307)]
         bool FormatCPUCard(bool isbeep);
 
         /// <summary>

@@ -23,6 +23,10 @@ namespace CardReader.Tests
                 string zeros = new string('0', 30);
                 Assert.Equal("1|01" + new string('0', 82) + "08" + "01" + zeros + "01" + zeros, reader.ReadCPUCard("01|01|01", false));
             }
+            //页面脚本经 IDispatch 按 DispId 调用：读卡与格式化等方法不能共用一个 DispId
+            int[] ids = typeof(CardReader).GetInterface("IMainUserFunction").GetMembers()
+                .Select(m => m.GetCustomAttribute<DispIdAttribute>()).Where(a => a != null).Select(a => a.Value).ToArray();
+            Assert.Equal(ids.Length, ids.Distinct().Count());
             using (StandIn stand = new StandIn("--no-card"))
             {
                 Assert.Equal("0|天线范围内没有卡，操作失败！", stand.NewReader().WriteCPUCard(file1 + "|" + file2 + "|" + file3 + "|00000064", false));
