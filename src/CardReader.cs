@@ -32,27 +32,27 @@ namespace CardReader
         {
             add
             {
-                SimpleEventHandler handler2;
-                SimpleEventHandler handler = this.fileUploadCompleted;
+                SimpleEventHandler expected;
+                SimpleEventHandler current = this.fileUploadCompleted;
                 do
                 {
-                    handler2 = handler;
-                    SimpleEventHandler combined = (SimpleEventHandler) Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadCompleted, combined, handler2);
+                    expected = current;
+                    SimpleEventHandler combined = (SimpleEventHandler) Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadCompleted, combined, expected);
                 }
-                while (handler != handler2);
+                while (current != expected);
             }
             remove
             {
-                SimpleEventHandler handler2;
-                SimpleEventHandler handler = this.fileUploadCompleted;
+                SimpleEventHandler expected;
+                SimpleEventHandler current = this.fileUploadCompleted;
                 do
                 {
-                    handler2 = handler;
-                    SimpleEventHandler remaining = (SimpleEventHandler) Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadCompleted, remaining, handler2);
+                    expected = current;
+                    SimpleEventHandler remaining = (SimpleEventHandler) Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadCompleted, remaining, expected);
                 }
-                while (handler != handler2);
+                while (current != expected);
             }
         }
 
@@ -60,27 +60,27 @@ namespace CardReader
         {
             add
             {
-                SimpleEventHandler handler2;
-                SimpleEventHandler handler = this.fileUploadFailed;
+                SimpleEventHandler expected;
+                SimpleEventHandler current = this.fileUploadFailed;
                 do
                 {
-                    handler2 = handler;
-                    SimpleEventHandler combined = (SimpleEventHandler) Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadFailed, combined, handler2);
+                    expected = current;
+                    SimpleEventHandler combined = (SimpleEventHandler) Delegate.Combine(expected, value);
+                    current = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadFailed, combined, expected);
                 }
-                while (handler != handler2);
+                while (current != expected);
             }
             remove
             {
-                SimpleEventHandler handler2;
-                SimpleEventHandler handler = this.fileUploadFailed;
+                SimpleEventHandler expected;
+                SimpleEventHandler current = this.fileUploadFailed;
                 do
                 {
-                    handler2 = handler;
-                    SimpleEventHandler remaining = (SimpleEventHandler) Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadFailed, remaining, handler2);
+                    expected = current;
+                    SimpleEventHandler remaining = (SimpleEventHandler) Delegate.Remove(expected, value);
+                    current = Interlocked.CompareExchange<SimpleEventHandler>(ref this.fileUploadFailed, remaining, expected);
                 }
-                while (handler != handler2);
+                while (current != expected);
             }
         }
 	
@@ -164,7 +164,7 @@ namespace CardReader
         public bool FormatCard(int UserSector1, int UserSector2)
         {
 
-            RWCardBase r = new RWCardBase(str_Params); ;
+            RWCardBase r = new RWCardBase(str_Params);
             return r.FormatCard(UserSector1, UserSector2);
         }
 
@@ -177,7 +177,7 @@ namespace CardReader
         public bool FormatCard2(int UserSector1, int UserSector2)
         {
 
-            RWCardBase r = new RWCardBase(str_Params); ;
+            RWCardBase r = new RWCardBase(str_Params);
             return r.FormatCard2(UserSector1, UserSector2);
         }
 
