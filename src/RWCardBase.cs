@@ -12,12 +12,12 @@ namespace CardReader
 
         public RWCardBase(string str_Params)
         {
-            string[] ary_Params1 = str_Params.Split('$'); ;
-            if (ary_Params1 != null && ary_Params1.Length == 4)
+            string[] ary_Params = str_Params.Split('$');
+            if (ary_Params != null && ary_Params.Length == 4)
             {
                 sp = new SerialPort();
-                sp.PortName = ary_Params1[0];
-                sp.BaudRate = int.Parse(ary_Params1[1]);
+                sp.PortName = ary_Params[0];
+                sp.BaudRate = int.Parse(ary_Params[1]);
                 sp.Parity = Parity.None;
                 sp.DataBits = 8;
                 sp.StopBits = StopBits.One;
@@ -25,8 +25,8 @@ namespace CardReader
                 sp.ReadTimeout = 300;
                 sp.WriteTimeout = 300;
 
-                MasterKey = ary_Params1[2];
-                UserKey = ary_Params1[3];
+                MasterKey = ary_Params[2];
+                UserKey = ary_Params[3];
             }
         }
 
@@ -249,21 +249,21 @@ namespace CardReader
 
         public string GetDownloadCard()
         {
-            string info1 = "";
+            string info = "";
             string ret = ReadCard(1, 0, false);
             if (ret.StartsWith("1|") && ret.Substring(2, 2) == "A3")
             {
                 string ret2 = ReadCard(1, 1, true);
                 if (!ret2.StartsWith("1|"))
-                    return info1;
+                    return info;
                 ret = ret.Substring(2) + ret2.Substring(2);
-                info1 = ret.Substring(2, 4) + "|";
-                info1 += ret.Substring(6, 6) + "|";
-                info1 += DesOperation(ret.Substring(12, 16), GetActRunKey("0000000000000000"), i_Con_Decrypt).Substring(0, 12) + "|";
+                info = ret.Substring(2, 4) + "|";
+                info += ret.Substring(6, 6) + "|";
+                info += DesOperation(ret.Substring(12, 16), GetActRunKey("0000000000000000"), i_Con_Decrypt).Substring(0, 12) + "|";
                 string strTemp = DesOperation(ret.Substring(28, 16), GetActRunKey("0000000000000000"), i_Con_Decrypt).Substring(8, 4);
-                info1 += Convert.ToInt32(strTemp, 16).ToString();
+                info += Convert.ToInt32(strTemp, 16).ToString();
             }
-            return info1;
+            return info;
         }
 
         public string GetWriteMoney(double e_money, int block)
@@ -322,7 +322,7 @@ namespace CardReader
 
         private string GetActRunKey(string str_RunKey)
         {
-            string result = ""; ;
+            string result = "";
             string str_Temp = "";
             string str1 = "";
             for (int i = 0; i < 8; i++)
