@@ -36,7 +36,7 @@ namespace CardReader
             byte[] bytedata = new byte[len];
             for (int i = 0; i < len; i++)
             {
-                bytedata[i] = Convert.ToByte(Convert.ToInt32(str_data.Substring(i * 2, 2), 16));
+                bytedata[i] = Convert.ToByte(str_data.Substring(i * 2, 2), 16);
             }
             return bytedata;
         }
@@ -101,7 +101,7 @@ namespace CardReader
             sp.Read(comBuffer, 0, n);
             for (int i = 0; i < comBuffer.Length; i++)
             {
-                builder.Append(Convert.ToInt32(comBuffer[i]).ToString("X2"));
+                builder.Append(comBuffer[i].ToString("X2"));
             }
             return builder.ToString();
         }
@@ -272,7 +272,7 @@ namespace CardReader
             string str_Money1, str_Money2, str_Money3;
             Int64 i_Money = Convert.ToInt64(Math.Round(e_money * 100, 0));
             str_Money1 = i_Money.ToString("X8");
-            i_Money = (Int64)0xFFFFFFFF - Convert.ToInt64(Math.Round(e_money * 100, 0));
+            i_Money = 0xFFFFFFFF - Convert.ToInt64(Math.Round(e_money * 100, 0));
             str_Money2 = i_Money.ToString("X8");
             string str_Money = str_Money1.Substring(6, 2) + str_Money1.Substring(4, 2) + str_Money1.Substring(2, 2) + str_Money1.Substring(0, 2) +
             str_Money2.Substring(6, 2) + str_Money2.Substring(4, 2) + str_Money2.Substring(2, 2) + str_Money2.Substring(0, 2) +
@@ -401,7 +401,7 @@ namespace CardReader
                 return "";
             string str_temp = this.DesOperation(str_Data.Substring(i_OffSet * 2, 16), str_Key, i_Con_Encrypt);
             string str_temp2 = str_Data.Substring(i_OffSet * 2 + 16, str_Data.Length - i_OffSet * 2 - 16);
-            return str_Data.Substring(0, i_OffSet * 2) + str_temp + str_temp2.ToString();
+            return str_Data.Substring(0, i_OffSet * 2) + str_temp + str_temp2;
         }
 
         private string OffSetDecryptData(string str_Data, string str_Key, int i_OffSet)
@@ -432,7 +432,7 @@ namespace CardReader
             int i;
             for (i = ss.Length - 1; i > -1; i--)
             {
-                if (Convert.ToInt32(ss[i]) > 0xff)
+                if (ss[i] > 0xff)
                 {
                     OrgLen += 2;
                 }
@@ -492,7 +492,7 @@ namespace CardReader
             string str_Money1, str_Money2, str_Money3;
             Int64 i_Money = Convert.ToInt64(Math.Round(e_money * 100, 0));
             str_Money1 = i_Money.ToString("X8");
-            i_Money = (Int64)0xFFFFFFFF - Convert.ToInt64(Math.Round(e_money * 100, 0));
+            i_Money = 0xFFFFFFFF - Convert.ToInt64(Math.Round(e_money * 100, 0));
             str_Money2 = i_Money.ToString("X8");
             string str_Money = str_Money1.Substring(6, 2) + str_Money1.Substring(4, 2) + str_Money1.Substring(2, 2) + str_Money1.Substring(0, 2) +
             str_Money2.Substring(6, 2) + str_Money2.Substring(4, 2) + str_Money2.Substring(2, 2) + str_Money2.Substring(0, 2) +
