@@ -346,25 +346,21 @@ namespace CardReader
 
         private string SumCs2(string str_Data)
         {
-            string result = "";
             int Num = 0;
             for (int i = 0; i < str_Data.Length / 2; i++)
             {
                 Num += Convert.ToInt32(str_Data.Substring(i * 2, 2), 16);
             }
-            result = Num.ToString("X4");
-            return result;
+            return Num.ToString("X4");
         }
         private string SumCs(string str_Data)
         {
-            string result = "";
             int Num = 0;
             for (int i = 0; i < str_Data.Length / 2; i++)
             {
                 Num += Convert.ToInt32(str_Data.Substring(i * 2, 2), 16);
             }
-            result = Num.ToString("X4").Substring(2, 2);
-            return result;
+            return Num.ToString("X4").Substring(2, 2);
         }
 
         private string GetRandom(int i_Times)
@@ -469,21 +465,18 @@ namespace CardReader
 
         public string GetWriteUserInfo(string str_Password, string str_UserName, string str_State)
         {
-            string str_tmpData = str_Password + StrToAsc(GetStr8Len(str_UserName)) + str_State;
-            return str_tmpData;
+            return str_Password + StrToAsc(GetStr8Len(str_UserName)) + str_State;
         }
 
         public string GetWriteUserInfo2(string str_Password, string str_UserName, string str_State)
         {
-            string str_tmpData = str_Password + StrToAsc(GetStr8Len(str_UserName)) + str_State;
-            return str_tmpData;
+            return str_Password + StrToAsc(GetStr8Len(str_UserName)) + str_State;
         }
 
         public string GetWriteMoney2(double e_money)
         {
             Int64 i_Money = Convert.ToInt64(Math.Round(e_money * 100, 0));
-            string str_Money = i_Money.ToString("X8");
-            return str_Money;
+            return i_Money.ToString("X8");
         }
 
         public string GetWriteMoney3(double e_money)
@@ -1859,8 +1852,7 @@ namespace CardReader
             string sd_data = "";
             string r_info = "";
             string rtn_str = "";
-            string str_Money = "";
-            str_Money = GetWriteMoney2(e_Money);
+            string str_Money = GetWriteMoney2(e_Money);
 
             int i, crc;
             try
