@@ -1567,7 +1567,7 @@ namespace CardReader
                     }
 
                     //写文件1
-                    crc = 147;
+                    crc = 0x93;
                     for (i = 0; i < ary_Params[0].Length; i += 2)
                     {
                         crc ^= Convert.ToInt32(ary_Params[0].Substring(i, 2), 16);
@@ -1588,7 +1588,7 @@ namespace CardReader
                     }
 
                     //写文件2
-                    crc = 148;
+                    crc = 0x94;
                     for (i = 0; i < ary_Params[1].Length; i += 2)
                     {
                         crc ^= Convert.ToInt32(ary_Params[1].Substring(i, 2), 16);
@@ -1609,7 +1609,7 @@ namespace CardReader
                     }
 
                     //写文件3
-                    crc = 149;
+                    crc = 0x95;
                     for (i = 0; i < ary_Params[2].Length; i += 2)
                     {
                         crc ^= Convert.ToInt32(ary_Params[2].Substring(i, 2), 16);
@@ -1630,7 +1630,7 @@ namespace CardReader
                     }
 
                     //写文件4-金额显示
-                    crc = 155;
+                    crc = 0x9B;
                     for (i = 0; i < ary_Params[3].Length; i += 2)
                     {
                         crc ^= Convert.ToInt32(ary_Params[3].Substring(i, 2), 16);
@@ -1757,7 +1757,7 @@ namespace CardReader
                     }
 
                     //读取文件1
-                    crc = 144;
+                    crc = 0x90;
                     crc ^= Convert.ToInt32(ary_Params[0]);
 
                     sd_data = "2002" + crc.ToString("X2") + "90" + ary_Params[0] + "0D";
@@ -1780,7 +1780,7 @@ namespace CardReader
                         rtn_str += rec.Substring(10, 0x54) + r_info;
 
                     //读取文件2
-                    crc = 145;
+                    crc = 0x91;
                     crc ^= Convert.ToInt32(ary_Params[1]);
 
                     sd_data = "2002" + crc.ToString("X2") + "91" + ary_Params[1] + "0D";
@@ -1803,7 +1803,7 @@ namespace CardReader
                         rtn_str += rec.Substring(10, DL_HEAD);
 
                     //读取文件3
-                    crc = 146;
+                    crc = 0x92;
                     crc ^= Convert.ToInt32(ary_Params[2]);
 
                     sd_data = "2002" + crc.ToString("X2") + "92" + ary_Params[2] + "0D";
